@@ -48,7 +48,7 @@ namespace PurchaseOverhaul
         public static int Set(Product product, int boxes)
         {
             Line line = Lines.Find(l => l.Product == product);
-            if (boxes <= 0)
+            if (boxes == 0)
             {
                 Lines.Remove(line);
                 return 0;
