@@ -109,7 +109,8 @@ namespace CardShopCoop.Net
     public sealed class CoopHost : IDisposable
     {
         private readonly TcpListener _listener;
-        private readonly List<KeyValuePair<CoopBehaviour, MethodInfo>> _handlers = new List<KeyValuePair<CoopBehaviour, MethodInfo>>();
+        /// <summary>Each handler by the type of request it answers: its second parameter's.</summary>
+        private readonly Dictionary<Type, KeyValuePair<CoopBehaviour, MethodInfo>> _handlers = new Dictionary<Type, KeyValuePair<CoopBehaviour, MethodInfo>>();
         private readonly object _gate = new object();
 
         public CoopHost(int port, Assembly plugin)
@@ -120,7 +121,7 @@ namespace CardShopCoop.Net
                 {
                     if (method.IsDefined(typeof(MessageHandlerAttribute), false))
                     {
-                        _handlers.Add(new KeyValuePair<CoopBehaviour, MethodInfo>(behaviour, method));
+                        _handlers[method.GetParameters()[1].ParameterType] = new KeyValuePair<CoopBehaviour, MethodInfo>(behaviour, method);
                     }
                 }
             }
@@ -166,22 +167,20 @@ namespace CardShopCoop.Net
 
         private ActionResponseMessage Dispatch(object message)
         {
-            ActionOutcome outcome = null;
-            foreach (KeyValuePair<CoopBehaviour, MethodInfo> handler in _handlers)
+            ActionOutcome outcome;
+            if (_handlers.TryGetValue(message.GetType(), out KeyValuePair<CoopBehaviour, MethodInfo> handler))
             {
-                if (handler.Value.GetParameters()[1].ParameterType == message.GetType())
+                // One request at a time, as on the game's main thread.
+                lock (_gate)
                 {
-                    // One request at a time, as on the game's main thread.
-                    lock (_gate)
-                    {
-                        outcome = (ActionOutcome)handler.Value.Invoke(handler.Key, new[] { new CoopMessageContext(), message });
-                    }
-
-                    break;
+                    outcome = (ActionOutcome)handler.Value.Invoke(handler.Key, new[] { new CoopMessageContext(), message });
                 }
             }
+            else
+            {
+                outcome = ActionOutcome.Reject("no handler for " + message.GetType().Name);
+            }
 
-            outcome = outcome ?? ActionOutcome.Reject("no handler for " + message.GetType().Name);
             if (outcome.Reason != null)
             {
                 CoopLog.Info(message.GetType().Name + " rejected: " + outcome.Reason);
