@@ -35,16 +35,16 @@ namespace CardShopCoop.PurchaseOverhaul
 
             // Purchase Overhaul's own confirmation or refusal text; an empty one is replaced with
             // a default below.
-            string message_;
-            if (!PurchaseOverhaulInterop.TryPlaceOrder(message.ProductIds, message.Boxes, out message_))
+            string reply;
+            if (!PurchaseOverhaulInterop.TryPlaceOrder(message.ProductIds, message.Boxes, out reply))
             {
-                string text = string.IsNullOrEmpty(message_) ? "The host refused the order." : message_;
+                string text = string.IsNullOrEmpty(reply) ? "The host refused the order." : reply;
                 return ActionOutcome.Reject(
                     text,
                     new PurchaseOrderResult { Success = false, Message = text });
             }
 
-            string accepted = string.IsNullOrEmpty(message_) ? "Order placed." : message_;
+            string accepted = string.IsNullOrEmpty(reply) ? "Order placed." : reply;
             CoopLog.Info("[purchaseoverhaul] host placed order: " + accepted);
             // The requested ids and box counts are echoed back so the client removes exactly the
             // lines the host placed.
@@ -78,16 +78,16 @@ namespace CardShopCoop.PurchaseOverhaul
                     });
             }
 
-            string message_;
-            if (!PurchaseOverhaulInterop.TryBuyLicense(message.ProductId, out message_))
+            string reply;
+            if (!PurchaseOverhaulInterop.TryBuyLicense(message.ProductId, out reply))
             {
-                string text = string.IsNullOrEmpty(message_) ? "The host refused the licence." : message_;
+                string text = string.IsNullOrEmpty(reply) ? "The host refused the licence." : reply;
                 return ActionOutcome.Reject(
                     text,
                     new PurchaseLicenseResult { Success = false, Message = text });
             }
 
-            string accepted = string.IsNullOrEmpty(message_) ? "Licence bought." : message_;
+            string accepted = string.IsNullOrEmpty(reply) ? "Licence bought." : reply;
             CoopLog.Info("[purchaseoverhaul] host bought licence: " + accepted);
             return ActionOutcome.Applied(new PurchaseLicenseResult
             {
