@@ -191,7 +191,6 @@ namespace CardShopCoop.PurchaseOverhaul
             // Built as a List of the exact Line type, because PlaceRemote takes that list type and
             // no other.
             IList cart = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(lineType));
-            object[] args;
             for (int i = 0; i < productIds.Count; i++)
             {
                 // For example, 0 becomes 1, -3 becomes 1, 9000 becomes 5000 and 40 stays 40.
@@ -211,10 +210,10 @@ namespace CardShopCoop.PurchaseOverhaul
             }
 
             // Reflection writes the out string back into args[1] once Invoke returns.
-            args = new object[] { cart, null };
+            object[] args = new object[] { cart, null };
             try
             {
-                object result = PlaceRemoteMethod.Invoke(null, args);
+                object result = placeRemote.Invoke(null, args);
                 // A return value that is not a bool counts as not placed.
                 bool placed = result is bool && (bool)result;
                 message = args[1] as string;
