@@ -287,7 +287,7 @@ namespace CardShopCoop.PurchaseOverhaul
                 // Floored at zero: holding 10 and accepted 4 leaves 6; holding 3 and accepted 5
                 // leaves 0.
                 int remaining = Math.Max(0, current - boxes[i]);
-                CartSet.Invoke(null, new[] { product, (object)remaining });
+                CartSet.Invoke(null, new[] { product, remaining });
             }
         }
 
@@ -348,7 +348,6 @@ namespace CardShopCoop.PurchaseOverhaul
             // Not installed: _available stays false and no warning is logged.
             if (CheckoutType == null)
             {
-                // Not installed: nothing to bridge, and nothing to report.
                 return;
             }
 
